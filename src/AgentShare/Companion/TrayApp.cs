@@ -176,7 +176,7 @@ public sealed class TrayApp : ApplicationContext
 
         try
         {
-            await _server.SendTextAsync(agent.Id, text, from: "Desktop");
+            await _server.SendTextAsync(agent.Id, text, source: "Desktop");
             _icon.ShowBalloonTip(2000, "Agent Share", $"Sendt til {agent.Name} ✓", ToolTipIcon.Info);
         }
         catch (Exception ex)
@@ -317,7 +317,7 @@ public sealed class TrayApp : ApplicationContext
             var filename = $"snip-{DateTime.Now:yyyyMMdd-HHmmss}.png";
             using var ms = new MemoryStream(png);
             await _server.SendFileToInboxAsync(pick.Inbox.Id, ms, filename, "image/png",
-                string.IsNullOrWhiteSpace(pick.Note) ? null : pick.Note, from: "Desktop");
+                string.IsNullOrWhiteSpace(pick.Note) ? null : pick.Note, source: "Desktop");
             _icon.ShowBalloonTip(2000, "Agent Share", $"Skærmklip sendt til {pick.Inbox.DisplayName} ✓", ToolTipIcon.Info);
         }
         catch (Exception ex)
@@ -393,7 +393,7 @@ public sealed class TrayApp : ApplicationContext
 
     private void OpenPwa()
     {
-        Process.Start(new ProcessStartInfo { FileName = _cfg.PwaUrl, UseShellExecute = true });
+        Shell.Open(_cfg.PwaUrl);
     }
 
     private void ExitApp()

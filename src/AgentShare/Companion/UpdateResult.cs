@@ -8,5 +8,5 @@ namespace AgentShare.Companion;
 public sealed record UpdateResult(UpdateStatus Status, string? Detail = null)
 {
     /// <summary>True when the user can usefully prompt to update.</summary>
-    public bool HasUpdate => Status is UpdateStatus.UpdateAvailable or UpdateStatus.PrereleaseAvailable;
+    public bool HasUpdate => Status is UpdateStatus.Available or UpdateStatus.Required;
 }
