@@ -2,7 +2,7 @@
  * Runs the agent-share console tool from the program folder as a hidden child process in airplay
  * mode. The configured server address and an access token from the supplied delegate are passed in
  * as environment variables. StartAsync returns at once while a child is still running, and Stop
- * clears the tracked process before killing its whole process tree. The child's exit is logged and
+ * clears the tracked process before killing it. The child's exit is logged and
  * then forwarded through Exited.
  */
 using System.Diagnostics;
@@ -81,12 +81,8 @@ public sealed class AirplayReceiver
             CreateNoWindow = true,
             WorkingDirectory = dataDir,
         };
-        // ArgumentList passes each item as its own argument, so the machine name keeps its spaces
-        // without manual quoting.
-        psi.ArgumentList.Add("airplay");
-        psi.ArgumentList.Add("--name"); psi.ArgumentList.Add(name);
-        psi.ArgumentList.Add("--key"); psi.ArgumentList.Add(keyPath);
-        psi.ArgumentList.Add("--log"); psi.ArgumentList.Add(logPath);
+        // Each value is quoted, so the machine name and paths keep their spaces.
+        psi.Arguments = $"airplay --name \"{name}\" --key \"{keyPath}\" --log \"{logPath}\"";
         // These entries replace any variables of the same name that the child would otherwise
         // inherit from this process.
         psi.Environment["AGENT_SHARE_SERVER"] = _cfg.ApiBase;
@@ -117,7 +113,7 @@ public sealed class AirplayReceiver
         try
         {
             Log.Info("airplay: stopping receiver");
-            proc.Kill(entireProcessTree: true);
+            proc.Kill();
         }
         catch (Exception ex)
         {

@@ -48,8 +48,11 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
 
     public HotKeyWindow()
     {
-        // HWND_MESSAGE: invisible, receives no broadcasts — exists purely to be the WM_HOTKEY target.
-        CreateHandle(new CreateParams { Parent = new nint(-3) });
+        // HWND_MESSAGE on Windows: invisible, receives no broadcasts — exists purely to be the
+        // WM_HOTKEY target. Mono's X11 driver can't parent to it (nor take a null Caption), so
+        // there it is a hidden top-level window.
+        var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        CreateHandle(new CreateParams { Caption = "", Parent = onWindows ? (nint)(-3) : IntPtr.Zero });
     }
 
     public bool Register()
