@@ -26,12 +26,12 @@ namespace Windows.Storage.Streams
         private readonly Uri _uri;
         private RandomAccessStreamReference(Uri uri) => _uri = uri;
         public static RandomAccessStreamReference CreateFromUri(Uri uri) => new(uri);
-        public static RandomAccessStreamReference CreateFromFile(Storage.StorageFile file) => new(new Uri(file.Path));
+        public static RandomAccessStreamReference CreateFromFile(global::Windows.Storage.StorageFile file) => new(new Uri(file.Path));
 
         /// <summary>Opens a file: URI; other schemes (ms-appx) have no file here.</summary>
         public Task<IRandomAccessStreamWithContentType> OpenReadAsync() =>
             Task.FromResult<IRandomAccessStreamWithContentType>(
-                new FileStreamWithContentType(_uri.LocalPath, Storage.StorageFile.ContentTypeOf(_uri.LocalPath)));
+                new FileStreamWithContentType(_uri.LocalPath, global::Windows.Storage.StorageFile.ContentTypeOf(_uri.LocalPath)));
     }
 }
 
@@ -39,7 +39,7 @@ namespace System.IO
 {
     public static class WindowsRuntimeStreamExtensions
     {
-        public static Stream AsStreamForRead(this Windows.Storage.Streams.IRandomAccessStreamWithContentType s) => s.Stream;
+        public static Stream AsStreamForRead(this global::Windows.Storage.Streams.IRandomAccessStreamWithContentType s) => s.Stream;
     }
 }
 
