@@ -3,7 +3,7 @@
  * Windows sends the matching hotkey message, the window raises Pressed. Register needs the handle
  * made in the constructor, and it reports failure through its return value and a log entry rather
  * than an exception. Dispose unregisters the hotkey if registration succeeded and then destroys
- * the window.
+ * the window (on Mono, lets it go).
  */
 using System.Runtime.InteropServices;
 
@@ -89,7 +89,8 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
             try { UnregisterHotKey(Handle, HotKeyId); } catch { }
         }
         // The handle is destroyed after unregistering, because UnregisterHotKey needs that same
-        // handle.
-        DestroyHandle();
+        // handle. Mono's X11 driver can only destroy the windows of controls, so there the handle
+        // is let go and the hidden window ends with the process.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyHandle(); else ReleaseHandle();
     }
 }
