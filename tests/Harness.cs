@@ -65,13 +65,20 @@ public sealed class World
 
     public void Ui(Action a) => Ui(() => { a(); return 0; });
 
+    /// <summary>Queues a on the UI thread without waiting, for actions that open a modal dialog.</summary>
+    public void Post(Action a) => _ui.Post(_ => a(), null);
+
+    /// <summary>Raises a control's protected On… event method, as the input would.</summary>
+    public static void Raise(Control c, string method, EventArgs e) =>
+        c.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { e });
+
     /// <summary>When a form titled <paramref name="title"/> opens, acts on it on the UI thread.</summary>
     public void WhenShown(string title, Action<Form> act) => Ui(() =>
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == title && x.Visible);
+            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == title && x.Visible && x.Modal);
             if (f is null) return;
             timer.Stop();
             act(f);
@@ -88,6 +95,8 @@ public sealed class World
             Thread.Sleep(100);
         }
     }
+
+    public string LogText() => File.Exists(Path.Combine(Data, "companion.log")) ? File.ReadAllText(Path.Combine(Data, "companion.log")) : "";
 
     public List<JsonObject> Received() => File.Exists(Server.RecordPath)
         ? File.ReadAllLines(Server.RecordPath).Select(l => JsonNode.Parse(l)!.AsObject()).ToList()
@@ -106,7 +115,7 @@ public sealed class Tray
     public List<string> Menu() => World.It.Ui(() =>
         Field<NotifyIcon>("_icon").ContextMenuStrip!.Items.Cast<ToolStripItem>().Select(i => i.Text ?? "").ToList());
 
-    public void Click(string startsWith) => World.It.Ui(() =>
+    public void Click(string startsWith) => World.It.Post(() =>
         Field<NotifyIcon>("_icon").ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => (i.Text ?? "").StartsWith(startsWith)).PerformClick());
 
     public Task Call(string method) => World.It.Ui(() =>
@@ -120,7 +129,18 @@ public sealed class Tray
         return this;
     }
 
-    public void Exit() => Click("Afslut");
+    public Tray SignedOut()
+    {
+        if (Menu().Contains("Log ud")) Click("Log ud");
+        World.Until(() => Menu().Contains("Log ind…"), "the sign-in entry");
+        return this;
+    }
+
+    public void Exit()
+    {
+        Click("Afslut");
+        World.Until(() => !World.It.Ui(() => Field<NotifyIcon>("_icon").Visible), "the icon to leave");
+    }
 }
 
 [CollectionDefinition("app", DisableParallelization = true)]
