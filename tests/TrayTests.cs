@@ -1,3 +1,4 @@
+using AgentShare.Companion.Auth;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -77,6 +78,19 @@ public sealed class TrayTests
         tray.Exit();
         Assert.Contains("🟢 Ada — Udvikler", menu);
         Assert.Contains("refresh failed (keeping last known)", World.It.LogText());
+    }
+
+    [Fact]
+    public async Task A_refresh_in_one_process_leaves_the_other_signed_in()
+    {
+        new Tray().SignedIn().Exit();
+        var path = Path.Combine(World.It.Data, "tokens.json");
+        var tokens = JsonNode.Parse(File.ReadAllText(path))!;
+        tokens["ExpiresAt"] = DateTimeOffset.UtcNow.AddMinutes(-1);
+        File.WriteAllText(path, tokens.ToJsonString());
+        OidcClient tray = new(AppConfig.Load()), share = new(AppConfig.Load());
+        Assert.NotNull(await tray.GetAccessTokenAsync());
+        Assert.NotNull(await share.GetAccessTokenAsync());
     }
 
     [Fact]
