@@ -116,7 +116,7 @@ public sealed class SendTests
     }
 
     [Fact]
-    public async Task Share_sends_only_the_first_format_present()
+    public async Task Share_sends_only_the_first_format_present_to_each_target()
     {
         var (server, _) = SignedInServer();
         var file = Path.Combine(World.It.Data, "delt.txt");
@@ -131,9 +131,9 @@ public sealed class SendTests
         link.Set(StandardDataFormats.WebLink, new Uri("https://example.org/a"));
         var before = World.It.Received().Count;
         await ShareActivation.HandleAsync(new ShareOperation(all), server, new[] { "agent-ada" });
-        await ShareActivation.HandleAsync(new ShareOperation(link), server, new[] { "agent-ada" });
+        await ShareActivation.HandleAsync(new ShareOperation(link), server, new[] { "agent-ada", "agent-bo" });
         var got = World.It.Received().Skip(before).ToList();
-        Assert.Equal(new[] { "file", "url" }, got.Select(g => (string)g["kind"]!));
+        Assert.Equal(new[] { "file", "url", "url" }, got.Select(g => (string)g["kind"]!));
         Assert.Equal("delt.txt", (string)got[0]["fileName"]!);
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime share-target types (ShareOperation, DataPackageView,
 // StandardDataFormats), storage files and random-access streams. The share operation prints
-// what it is told, as the system's share broker would see it.
+// what it is told, as the system's share broker would see it, and once told the data has been
+// retrieved, lets the source app go: the shared content can no longer be read.
 namespace Windows.Storage.Streams
 {
     public interface IRandomAccessStreamWithContentType : IDisposable
@@ -98,9 +99,15 @@ namespace Windows.ApplicationModel.DataTransfer
     public sealed class DataPackageView
     {
         private readonly Dictionary<string, object> _items = new();
+        private bool _released;
         public void Set(string format, object value) => _items[format] = value;
-        public bool Contains(string format) => _items.ContainsKey(format);
-        private Task<T> Get<T>(string format) => Task.FromResult((T)_items[format]);
+        public bool Contains(string format) => Items().ContainsKey(format);
+        private Task<T> Get<T>(string format) => Task.FromResult((T)Items()[format]);
+
+        /// <summary>After the data is reported retrieved, the source app may be gone.</summary>
+        internal void Release() => _released = true;
+        private Dictionary<string, object> Items() =>
+            _released ? throw new InvalidOperationException("the source app has been released") : _items;
 
         public Task<string> GetTextAsync() => Get<string>(StandardDataFormats.Text);
         public Task<Uri> GetWebLinkAsync() => Get<Uri>(StandardDataFormats.WebLink);
@@ -115,7 +122,11 @@ namespace Windows.ApplicationModel.DataTransfer.ShareTarget
     {
         public ShareOperation(DataPackageView data) => Data = data;
         public DataPackageView Data { get; }
-        public void ReportDataRetrieved() => Console.WriteLine("share: data retrieved");
+        public void ReportDataRetrieved()
+        {
+            Console.WriteLine("share: data retrieved");
+            Data.Release();
+        }
         public void ReportCompleted() => Console.WriteLine("share: completed");
         public void ReportError(string value) => Console.WriteLine("share: error: " + value);
     }

@@ -17,7 +17,6 @@ public static class ShareActivation
             // targets after it.
             foreach (var id in targets)
             {
-                op.ReportDataRetrieved();
                 // Formats are checked in this order, and only the first one present is sent. If
                 // none match, nothing is sent but the share is still reported completed.
                 if (data.Contains(StandardDataFormats.StorageItems))
@@ -51,6 +50,9 @@ public static class ShareActivation
                     await server.SendTextAsync(id, await data.GetTextAsync(), note: note, source: "Desktop");
                 }
             }
+            // Reported only once the content has been read for every target, since the source app
+            // may be released after it.
+            op.ReportDataRetrieved();
             Log.Info($"share routed to {targets.Count} inbox(es) OK");
             // This is reached only after every target has been sent to. Any exception skips it and
             // goes to ReportError instead.
