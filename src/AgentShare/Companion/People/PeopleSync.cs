@@ -143,10 +143,11 @@ public sealed class PeopleSync
 
             _annotationList = await _annotationStore.CreateAnnotationListAsync(_account.Id);
             var rank = 1;
+            var missing = false;
             foreach (var agent in active)
             {
                 var contact = await _list!.GetContactFromRemoteIdAsync(agent.Id);
-                if (contact is null) continue;
+                if (contact is null) { missing = true; continue; }
                 var ann = new ContactAnnotation
                 {
                     ContactId = contact.Id,
@@ -161,7 +162,8 @@ public sealed class PeopleSync
                 ann.ProviderProperties.Add("inboxId", agent.Id);
                 await _annotationList.TrySaveAnnotationAsync(ann);
             }
-            _lastRankSig = sig;
+            // With a contact missing the signature stays unset, so the next sync ranks again.
+            _lastRankSig = missing ? "" : sig;
         }
         catch (Exception ex)
         {
@@ -175,8 +177,13 @@ public sealed class PeopleSync
     public async Task ClearAsync()
     {
         if (_list is null) return;
-        // Only the first batch is read here, unlike the loop in SyncAsync.
-        var batch = await _list.GetContactReader().ReadBatchAsync();
-        foreach (var c in batch.Contacts) await _list.DeleteContactAsync(c);
+        // Every batch is read, as in the loop in SyncAsync.
+        var reader = _list.GetContactReader();
+        while (true)
+        {
+            var batch = await reader.ReadBatchAsync();
+            if (batch.Contacts.Count == 0) break;
+            foreach (var c in batch.Contacts) await _list.DeleteContactAsync(c);
+        }
     }
 }
