@@ -44,6 +44,9 @@ public sealed class TrayApp : ApplicationContext
             Visible = true,
             ContextMenuStrip = new ContextMenuStrip()
         };
+        // The menu's handle is made now, so the hotkey and AirPlay callbacks can marshal through it
+        // before the menu is first opened.
+        _ = _icon.ContextMenuStrip.Handle;
         _icon.DoubleClick += (_, _) => OpenPwa();
         _icon.BalloonTipClicked += (_, _) =>
         {
