@@ -50,12 +50,13 @@ public sealed class TrayApp : ApplicationContext
         _icon.DoubleClick += (_, _) => OpenPwa();
         _icon.BalloonTipClicked += (_, _) =>
         {
-            // Take the action and clear it before running it, so one click runs it once. A later
-            // balloon that sets no action then does nothing when clicked.
+            // Take the action and clear it before running it, so one click runs it once. A closed
+            // balloon clears it too, so a later balloon that sets no action does nothing when clicked.
             var a = _onBalloonClick;
             _onBalloonClick = null;
             a?.Invoke();
         };
+        _icon.BalloonTipClosed += (_, _) => _onBalloonClick = null;
 
         // The interval never drops below 10 seconds: a setting of 5 gives 10000 ms, and 30 gives
         // 30000 ms.
