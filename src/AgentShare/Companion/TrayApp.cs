@@ -217,9 +217,10 @@ public sealed class TrayApp : ApplicationContext
             // while one is pending. Manual checks always show it.
             if (!silent || previous?.HasUpdate != true)
             {
-                // Clicking the balloon starts the confirmed install.
-                _onBalloonClick = () => _ = ApplyUpdateAsync();
+                // Clicking the balloon starts the confirmed install. The action is set after the
+                // balloon shows, as closing a balloon it replaces clears the action.
                 _icon.ShowBalloonTip(5000, "Agent Share", "En ny version er klar. Klik for at installere.", ToolTipIcon.Info);
+                _onBalloonClick = () => _ = ApplyUpdateAsync();
             }
             return;
         }
