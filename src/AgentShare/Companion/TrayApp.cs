@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AgentShare.Companion.Auth;
 
 namespace AgentShare.Companion;

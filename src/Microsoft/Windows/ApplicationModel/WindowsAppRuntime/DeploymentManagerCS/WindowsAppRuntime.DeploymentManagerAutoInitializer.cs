@@ -5,7 +5,6 @@
  * code.
  */
 using global::System;
-using global::System.Collections.ObjectModel;
 
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManagerCS
 {
@@ -14,9 +13,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManager
         [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void AccessWindowsAppSDK()
         {
-            var options = Options;
-            // Reads Options once and passes that single object to Initialize.
-            var result = global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManager.Initialize(options);
+            var result = global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManager.Initialize(Options);
             if (result.Status != global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentStatus.Ok)
             {
                 global::System.Environment.Exit(result.ExtendedError.HResult);
@@ -31,12 +28,11 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManager
         {
             get
             {
-                var options = new global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentInitializeOptions()
+                return new global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentInitializeOptions()
                 {
                     // Lets the deployment manager show its own UI when initialization fails.
                     OnErrorShowUI = true,
                 };
-                return options;
             }
         }
     }
